@@ -148,20 +148,20 @@ public sealed class LocalizationService
         _ => $"#{id}",
     };
 
-    public string HomeUrl() => $"https://ralnodor.eu/{Language}/";
+    public string HomeUrl() => $"https://ralnodor.example/{Language}/";
 
     public string RegisterUrl()
     {
         var slugs = UrlSlugs.TryGetValue(Language, out var pair)
             ? pair
             : UrlSlugs["en"];
-        return $"https://ralnodor.eu/{Language}/{slugs.Utilizatori}/{slugs.Register}";
+        return $"https://ralnodor.example/{Language}/{slugs.Utilizatori}/{slugs.Register}";
     }
 
     public string DownloadUrl()
     {
         var slug = DownloadSlugs.TryGetValue(Language, out var s) ? s : "download";
-        return $"https://ralnodor.eu/{Language}/{slug}";
+        return $"https://ralnodor.example/{Language}/{slug}";
     }
 
     private static string Normalize(string? code)

@@ -9,6 +9,7 @@ using System.Net;
 using System.Net.Http;
 using System.Text.Json;
 using System.Text.Json.Serialization;
+using Ralnodor.Launcher.Config;
 
 namespace Ralnodor.Launcher.Services;
 
@@ -110,7 +111,7 @@ public sealed class NewsService
     {
         try
         {
-            var url = "https://ralnodor.eu/api/launcher/news.json";
+            var url = AppConfig.NewsUrl;
             if (!string.IsNullOrWhiteSpace(lang))
             {
                 // The language is URL-escaped and appended as a query parameter, so de gives
@@ -131,9 +132,9 @@ public sealed class NewsService
         {
             return new LauncherNewsFeed
             {
-                RegisterUrl = "https://ralnodor.eu/ro/utilizatori/inregistrare",
-                HomeUrl = "https://ralnodor.eu/ro/",
-                ForumUrl = "https://forum.ralnodor.eu/",
+                RegisterUrl = AppConfig.RegisterUrl,
+                HomeUrl = AppConfig.WebsiteUrl,
+                ForumUrl = AppConfig.ForumUrl,
                 Categories = DefaultCategories(),
                 Articles = new List<NewsItem>
                 {
@@ -145,7 +146,7 @@ public sealed class NewsService
                         Title = "Welcome to Ralnodor",
                         Excerpt = "News from the website will appear here.",
                         Body = "Could not load articles. Check your connection or open the website.",
-                        Url = "https://ralnodor.eu/ro/",
+                        Url = AppConfig.WebsiteUrl,
                     },
                 },
             };

@@ -80,7 +80,7 @@ public sealed class PatchSyncService
             attemptCts.CancelAfter(ManifestAttemptTimeout);
             try
             {
-                var json = await Http.GetStringAsync("https://patch.ralnodor.eu/files.json", attemptCts.Token).ConfigureAwait(false);
+                var json = await Http.GetStringAsync(AppConfig.PatchlistUrl, attemptCts.Token).ConfigureAwait(false);
                 // Neither this exception nor a JsonException from bad JSON matches the catch
                 // filters below, so either one ends the load without a retry.
                 var files = JsonSerializer.Deserialize<List<PatchFileEntry>>(json)
@@ -294,7 +294,7 @@ public sealed class PatchSyncService
             }
         }
 
-        return "https://patch.ralnodor.eu/files/".TrimEnd('/') + "/" + name;
+        return AppConfig.PatchlistFolder.TrimEnd('/') + "/" + name;
     }
 
     private static async Task DownloadToFileAsync(

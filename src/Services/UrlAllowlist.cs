@@ -8,10 +8,10 @@ internal static class UrlAllowlist
 {
     private static readonly string[] AllowedHosts =
     {
-        "patch.ralnodor.eu",
-        "ralnodor.eu",
-        "www.ralnodor.eu",
-        "forum.ralnodor.eu",
+        "patch.ralnodor.example",
+        "ralnodor.example",
+        "www.ralnodor.example",
+        "forum.ralnodor.example",
     };
 
     public static bool IsAllowed(string? url, bool patchHostOnly = false)
@@ -38,7 +38,7 @@ internal static class UrlAllowlist
 
         if (patchHostOnly)
         {
-            return string.Equals(uri.Host, "patch.ralnodor.eu", StringComparison.OrdinalIgnoreCase);
+            return string.Equals(uri.Host, "patch.ralnodor.example", StringComparison.OrdinalIgnoreCase);
         }
 
         foreach (var allowed in AllowedHosts)
@@ -48,10 +48,10 @@ internal static class UrlAllowlist
                 return true;
             }
 
-            // This check runs on the first pass of the loop, so any host ending in .ralnodor.eu
-            // passes, such as news.ralnodor.eu. The bare ralnodor.eu passes only through the exact
-            // match.
-            if (uri.Host.EndsWith(".ralnodor.eu", StringComparison.OrdinalIgnoreCase))
+            // This check runs on the first pass of the loop, so any host ending in
+            // .ralnodor.example passes, such as news.ralnodor.example. The bare ralnodor.example
+            // passes only through the exact match.
+            if (uri.Host.EndsWith(".ralnodor.example", StringComparison.OrdinalIgnoreCase))
             {
                 return true;
             }
