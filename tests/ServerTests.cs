@@ -28,12 +28,11 @@ public class ServerTests : IDisposable
 
     public void Dispose() => _client.Dispose();
 
-    private static byte[] Serve(string relative, string text)
+    private static void Serve(string relative, string text)
     {
         var path = Path.Combine(Root, relative);
         Directory.CreateDirectory(Path.GetDirectoryName(path)!);
         File.WriteAllText(path, text);
-        return Encoding.UTF8.GetBytes(text);
     }
 
     private static string Sha(string text) => Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(text)));

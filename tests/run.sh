@@ -8,6 +8,7 @@ work=$(mktemp -d)
 pid=
 trap '[ -n "$pid" ] && kill "$pid" 2>/dev/null; rm -rf "$work"' EXIT
 
+command -v openssl >/dev/null || { apt-get update -qq && apt-get install -y -qq openssl; } || exit 1
 dotnet build "$top/src" -nologo -v q || exit 1
 dotnet restore "$top/tests" -nologo -v q || exit 1
 
@@ -28,7 +29,7 @@ grep -qxF "$hosts" /etc/hosts || echo "$hosts" >> /etc/hosts
 python3 "$top/stubs/server.py" "$work/root" --cert server.pem --key server.key 2> server.log &
 pid=$!
 for _ in $(seq 50); do
-    curl -s -o /dev/null --cacert ca.pem https://patch.ralnodor.example/ && break
+    (: < /dev/tcp/127.0.0.1/443) 2>/dev/null && break
     sleep 0.2
 done
 
