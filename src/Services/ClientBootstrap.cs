@@ -3,7 +3,6 @@
  * game's config tool. EnsureLocalFiles runs after every sync and before every launch, so a deleted
  * or emptied locale.cfg is written again; a non-blank one is the player's and is kept.
  */
-using System.Diagnostics;
 using System.IO;
 using Ralnodor.Launcher.Config;
 
@@ -28,14 +27,6 @@ public static class ClientBootstrap
     /// <summary>
     /// Starts the config tool from the client folder; FileNotFoundException when it is missing.
     /// </summary>
-    public static void LaunchConfig(string clientDir)
-    {
-        var exe = Path.Combine(clientDir, AppConfig.ConfigBinaryName);
-        if (!File.Exists(exe))
-        {
-            throw new FileNotFoundException("Missing " + AppConfig.ConfigBinaryName, exe);
-        }
-
-        Process.Start(new ProcessStartInfo(exe) { WorkingDirectory = clientDir })?.Dispose();
-    }
+    public static void LaunchConfig(string clientDir) =>
+        GameProcessLauncher.StartGame(clientDir, AppConfig.ConfigBinaryName);
 }
