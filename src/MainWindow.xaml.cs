@@ -650,7 +650,8 @@ public partial class MainWindow : Window
                     // ignore
                 }
 
-                System.Windows.MessageBox.Show(this, ex.Message, "Ralnodor", MessageBoxButton.OK, MessageBoxImage.Warning);
+                System.Windows.MessageBox.Show(this, UserFacingError.Format(ex, _loc, _cts.Token), "Ralnodor",
+                    MessageBoxButton.OK, MessageBoxImage.Warning);
                 StatusText.Text = _loc.T("status_ready");
             }
         }
