@@ -69,7 +69,7 @@ public partial class MainWindow : Window
     /// <summary>
     /// Fallback forum address, replaced whenever a loaded feed supplies a non-blank ForumUrl.
     /// </summary>
-    private string _forumUrl = "https://forum.ralnodor.example/";
+    private string _forumUrl = AppConfig.ForumUrl;
     /// <summary>
     /// _ready gates Play, and _syncing turns Retry into Pause/Resume and blocks a second
     /// RunStartupAsync; _vcPromptShown limits the runtime prompt to one showing per window.
@@ -224,7 +224,7 @@ public partial class MainWindow : Window
         Title = _loc.T("window_title");
         CaptionTitleText.Text = Title;
         HeaderTitleText.Text = _loc.T("header_title");
-        VersionText.Text = _loc.T("version_fmt", "2.0.25", "1.1.0");
+        VersionText.Text = _loc.T("version_fmt", AppConfig.LauncherVersion, AppConfig.ClientAppVersion);
 
         NewsHeadingText.Text = _loc.T("news_heading");
         NewsBackButton.Content = _loc.T("news_back");
@@ -564,10 +564,10 @@ public partial class MainWindow : Window
 
             ValidatePlayableLocalized();
 
-            var playExe = Path.Combine(AppConfig.ClientDir, "_Play-Now.exe");
+            var playExe = Path.Combine(AppConfig.ClientDir, AppConfig.GameBinaryName);
             if (!File.Exists(playExe))
             {
-                throw new FileNotFoundException(_loc.T("err_missing_game", "_Play-Now.exe"), playExe);
+                throw new FileNotFoundException(_loc.T("err_missing_game", AppConfig.GameBinaryName), playExe);
             }
 
             StatusText.Text = _loc.T("status_ready");
@@ -577,7 +577,7 @@ public partial class MainWindow : Window
             _ready = true;
             PlayButton.IsEnabled = true;
             // Config is enabled only when config.exe exists in the client folder.
-            ConfigButton.IsEnabled = File.Exists(Path.Combine(AppConfig.ClientDir, "config.exe"));
+            ConfigButton.IsEnabled = File.Exists(Path.Combine(AppConfig.ClientDir, AppConfig.ConfigBinaryName));
 
             // The runtime prompt comes after ready is set, so declining it still leaves Play
             // usable.
@@ -723,7 +723,7 @@ public partial class MainWindow : Window
             await _token.WriteLaunchTokenAsync(AppConfig.ClientDir, playCts.Token);
             StatusText.Text = _loc.T("status_starting_game");
 
-            GameProcessLauncher.StartGame(AppConfig.ClientDir, "_Play-Now.exe");
+            GameProcessLauncher.StartGame(AppConfig.ClientDir, AppConfig.GameBinaryName);
 
             StatusText.Text = _loc.T("status_game_started");
             DetailText.Text = "";
@@ -829,7 +829,7 @@ public partial class MainWindow : Window
 
     private void ItemshopButton_OnClick(object sender, RoutedEventArgs e)
     {
-        OpenUrl("https://itemshop.ralnodor.example/");
+        OpenUrl(AppConfig.ItemshopUrl);
     }
 
     /// <summary>

@@ -62,7 +62,7 @@ public sealed class PatchSyncService
         };
         http.DefaultRequestVersion = HttpVersion.Version11;
         http.DefaultVersionPolicy = HttpVersionPolicy.RequestVersionOrLower;
-        http.DefaultRequestHeaders.UserAgent.ParseAdd("Ralnodor-Launcher/2.0.25");
+        http.DefaultRequestHeaders.UserAgent.ParseAdd("Ralnodor-Launcher/" + AppConfig.LauncherVersion);
         // no-cache asks caches along the way to revalidate, so an updated files.json or patch file
         // is not served stale.
         http.DefaultRequestHeaders.CacheControl = new System.Net.Http.Headers.CacheControlHeaderValue { NoCache = true };
