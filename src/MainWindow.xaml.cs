@@ -308,8 +308,7 @@ public partial class MainWindow : Window
             RetryButton.IsEnabled = true;
             return;
         }
-        var open = ClientWindowsOpen();
-        RetryButton.IsEnabled = !open;
+        RetryButton.IsEnabled = !ClientWindowsOpen();
     }
 
     // glyph in a fixed-width left column so every visible row's text starts
@@ -432,7 +431,6 @@ public partial class MainWindow : Window
         // text.
         var accent = new SolidColorBrush(Color.FromRgb(0xF7, 0x95, 0x4C));
         var inactive = new SolidColorBrush(Color.FromRgb(0x35, 0x24, 0x18));
-        var fgOn = DarkFg;
         var fgOff = new SolidColorBrush(Color.FromRgb(0xC5, 0xAC, 0x90));
 
         foreach (var tab in CategoryTabs.Children.OfType<Button>())
@@ -441,7 +439,7 @@ public partial class MainWindow : Window
             // lights a tab only if some category uses that id.
             var isOn = tab.Tag is int tagId && tagId == _selectedCategoryId;
             tab.Background = isOn ? accent : inactive;
-            tab.Foreground = isOn ? fgOn : fgOff;
+            tab.Foreground = isOn ? DarkFg : fgOff;
             if (tab.Tag is int cid)
             {
                 var cat = _categories.FirstOrDefault(c => c.Id == cid);

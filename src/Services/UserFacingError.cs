@@ -167,12 +167,10 @@ public static class UserFacingError
     /// attempt failed ... did not properly respond" hits the timeout group first. Returns null for
     /// blank or unrecognized text.
     /// </summary>
-    private static string? FromNetworkMessage(string? message, LocalizationService loc)
+    private static string? FromNetworkMessage(string? text, LocalizationService loc)
     {
-        if (string.IsNullOrWhiteSpace(message))
+        if (string.IsNullOrWhiteSpace(text))
             return null;
-
-        var text = message;
 
         if (ContainsAny(text, "did not properly respond", "failed to respond", "timed out",
             "timeout", "A connection attempt failed"))
