@@ -130,7 +130,7 @@ public partial class MainWindow : Window
                 Height = 28,
                 Background = Brushes.Transparent,
                 BorderThickness = new Thickness(0),
-                HorizontalContentAlignment = System.Windows.HorizontalAlignment.Left,
+                HorizontalContentAlignment = HorizontalAlignment.Left,
                 Padding = new Thickness(8, 0, 8, 0),
                 Content = LangRow(code, forPopup: true)
             };
@@ -154,8 +154,8 @@ public partial class MainWindow : Window
             Orientation = Orientation.Horizontal,
             VerticalAlignment = VerticalAlignment.Center,
             HorizontalAlignment = forPopup
-                ? System.Windows.HorizontalAlignment.Left
-                : System.Windows.HorizontalAlignment.Center
+                ? HorizontalAlignment.Left
+                : HorizontalAlignment.Center
         };
         // If the flag image cannot be created, the exception is swallowed and the row shows only
         // the upper-case code.
@@ -183,7 +183,7 @@ public partial class MainWindow : Window
             Foreground = CreamFg,
             VerticalAlignment = VerticalAlignment.Center,
             FontSize = 13,
-            FontWeight = System.Windows.FontWeights.SemiBold
+            FontWeight = FontWeights.SemiBold
         });
         return panel;
     }
@@ -317,7 +317,7 @@ public partial class MainWindow : Window
     {
         // The dark flag picks the dark foreground instead of cream for both glyph and text.
         var fg = dark ? DarkFg : CreamFg;
-        var grid = new Grid { HorizontalAlignment = System.Windows.HorizontalAlignment.Stretch };
+        var grid = new Grid { HorizontalAlignment = HorizontalAlignment.Stretch };
         // Column 0 is a fixed 22-unit glyph column and column 1 takes the remaining width, which
         // keeps text edges aligned across rows.
         grid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(22) });
@@ -329,9 +329,9 @@ public partial class MainWindow : Window
             FontSize = 14,
             Foreground = fg,
             Width = 22,
-            TextAlignment = System.Windows.TextAlignment.Center,
+            TextAlignment = TextAlignment.Center,
             VerticalAlignment = VerticalAlignment.Center,
-            HorizontalAlignment = System.Windows.HorizontalAlignment.Center
+            HorizontalAlignment = HorizontalAlignment.Center
         };
         var label = new TextBlock
         {
@@ -339,8 +339,8 @@ public partial class MainWindow : Window
             Margin = new Thickness(10, 0, 0, 0),
             Foreground = fg,
             VerticalAlignment = VerticalAlignment.Center,
-            HorizontalAlignment = System.Windows.HorizontalAlignment.Left,
-            TextAlignment = System.Windows.TextAlignment.Left
+            HorizontalAlignment = HorizontalAlignment.Left,
+            TextAlignment = TextAlignment.Left
         };
         Grid.SetColumn(glyphText, 0);
         Grid.SetColumn(label, 1);

@@ -10,7 +10,9 @@
 using System.IO;
 using System.Net;
 using System.Net.Http;
+using System.Net.Http.Headers;
 using System.Text.Json;
+using System.Text.Json.Serialization;
 using Ralnodor.Launcher.Config;
 
 namespace Ralnodor.Launcher.Services;
@@ -21,13 +23,13 @@ namespace Ralnodor.Launcher.Services;
 /// </summary>
 public sealed class PatchFileEntry
 {
-    [System.Text.Json.Serialization.JsonPropertyName("size")]
+    [JsonPropertyName("size")]
     public long Size { get; set; }
 
-    [System.Text.Json.Serialization.JsonPropertyName("fileName")]
+    [JsonPropertyName("fileName")]
     public string FileName { get; set; } = "";
 
-    [System.Text.Json.Serialization.JsonPropertyName("hash")]
+    [JsonPropertyName("hash")]
     public string Hash { get; set; } = "";
 }
 
@@ -65,7 +67,7 @@ public sealed class PatchSyncService
         http.DefaultRequestHeaders.UserAgent.ParseAdd("Ralnodor-Launcher/" + AppConfig.LauncherVersion);
         // no-cache asks caches along the way to revalidate, so an updated files.json or patch file
         // is not served stale.
-        http.DefaultRequestHeaders.CacheControl = new System.Net.Http.Headers.CacheControlHeaderValue { NoCache = true };
+        http.DefaultRequestHeaders.CacheControl = new CacheControlHeaderValue { NoCache = true };
         http.DefaultRequestHeaders.ConnectionClose = false;
         return http;
     }
