@@ -27,10 +27,10 @@ public static class VcRedistHelper
         try
         {
             var sys = Environment.GetFolderPath(Environment.SpecialFolder.System);
-            var a = Path.Combine(sys, "vcruntime140.dll");
-            var b = Path.Combine(sys, "msvcp140.dll");
+            var vcruntime = Path.Combine(sys, "vcruntime140.dll");
+            var msvcp = Path.Combine(sys, "msvcp140.dll");
             // Both DLLs must exist; if only one does, the registry is checked next.
-            if (File.Exists(a) && File.Exists(b))
+            if (File.Exists(vcruntime) && File.Exists(msvcp))
                 return true;
         }
         catch
