@@ -258,7 +258,7 @@ public sealed class PatchSyncService
     }
 
     /// <summary>
-    /// Remove stale files from the removed Windows AutoPatcher *.dll name.
+    /// Removes the launcher's own files (AppConfig.SkipPatchFiles) from the client directory.
     /// </summary>
     private static void RemoveLegacyAutopatcherLeftovers(string clientDir)
     {
